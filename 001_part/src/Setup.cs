@@ -178,9 +178,9 @@ internal static class Setup
 
       // ---------- распаковка
       Directory.CreateDirectory(dir);
-      // The trailing backslash keeps a sibling folder such as "BHotel2" from passing the prefix
+      // The trailing separator keeps a sibling folder such as "BHotel2" from passing the prefix
       // check meant for "BHotel".
-      string prefix = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+      string prefix = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       int files = 0;
       using (var md = Assembly.GetExecutingAssembly().GetManifestResourceStream("BHotel.zip"))
       using (var zip = new ZipArchive(md, ZipArchiveMode.Read))
@@ -209,6 +209,8 @@ internal static class Setup
       // ---------- проверка: встроенный Node.js на месте и модуль базы данных грузится
       var nodePath = Path.Combine(dir, "runtime", "node.exe");
       string rtOut;
+      // Unix: ExtractToFile leaves no execute bit.
+      if (Path.DirectorySeparatorChar == '/') RunHidden("chmod", "+x \"" + nodePath + "\"", dir, out rtOut);
       // This checks that the bundled node.exe runs and that node:sqlite opens an in-memory
       // database. The printed version is what gets logged.
       int rtCode = RunHidden(nodePath, "--no-warnings -e \"const{DatabaseSync}=require('node:sqlite');new DatabaseSync(':memory:').exec('select 1');console.log(process.version)\"", dir, out rtOut);

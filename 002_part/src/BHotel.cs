@@ -140,8 +140,8 @@ internal static class BHotel {
       Directory.CreateDirectory(Path.Combine(dir, "data"));
       string log = Path.Combine(dir, "data", "server.log");
       // node внутри, если установщик его положил; иначе берём системный.
-      string node = File.Exists(Path.Combine(dir, "runtime", "node.exe")) ? @"runtime\node.exe" : "node";
-      string cmd = "/c " + (network ? "set HOST=0.0.0.0&& " : "") + node + " --no-warnings server\\index.js >> \"" + log + "\" 2>&1";
+      string node = File.Exists(Path.Combine(dir, "runtime", "node.exe")) ? Path.Combine("runtime", "node.exe") : "node";
+      string cmd = "/c " + (network ? "set HOST=0.0.0.0&& " : "") + node + " --no-warnings " + Path.Combine("server", "index.js") + " >> \"" + log + "\" 2>&1";
       try { Run("cmd.exe", cmd, true, dir); }
       catch (Exception e) { MessageBox.Show("Не удалось запустить сервер: " + e.Message, "BHotel", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
       // Polls up to 50 × 300 ms = 15 s, plus up to 0.9 s per failed check, for node to start
