@@ -26,6 +26,9 @@ answer() {
   wait $1
 }
 listening() { ss -Hltn 'sport = :3000' | grep -q "$1"; }
+# Puts a program $1 that runs the shell line $2 in $tmp/$1/, to go first on PATH; $tmp/sleep ends with cleanup.
+standin() { mkdir -p $tmp/$1; printf '#!/bin/sh\n%s\n' "$2" > $tmp/$1/$1; chmod +x $tmp/$1/$1; }
+cp /bin/sleep $tmp/
 
 test_install() {
   BHOTEL_SILENT=1 BHOTEL_NO_START=1 setup $app
@@ -34,6 +37,13 @@ test_install() {
   [ -x $app/runtime/node.exe ]
   grep -q 'Распаковано файлов: 3' $log
   grep -q 'Встроенный Node.js: v22' $log
+  # a PowerShell that fills its error pipe, then one that hangs: the check ends and the install goes on
+  standin powershell.exe 'head -c 100000 /dev/zero >&2'
+  PATH=$tmp/powershell.exe:$PATH BHOTEL_SILENT=1 BHOTEL_NO_START=1 setup $app
+  grep -q 'PowerShell для печати чеков: есть' $log
+  standin powershell.exe "exec $tmp/sleep 100"
+  PATH=$tmp/powershell.exe:$PATH BHOTEL_SILENT=1 BHOTEL_NO_START=1 setup $app
+  grep -q 'PowerShell для печати чеков: ошибка' $log
 }
 
 test_update() {
@@ -102,6 +112,10 @@ test_network() {
   grep -q 'name=BHotel .*localport=3000' $NETSH_RULES
   ip netns exec $ns ss -Hltn 'sport = :3000' | grep -q 0.0.0.0:3000
   ip netns exec $ns curl -fsS http://10.231.0.2:3000/manifest.json >/dev/null
+  # a netsh that hangs: the firewall step gives up and the network mode goes on
+  standin netsh "exec $tmp/sleep 100"
+  local rc=0; PATH=$tmp/netsh:$PATH ip netns exec $ns timeout 60 mono $app/BHotel.exe --network >/dev/null & answer $! Return || rc=$?
+  [ $rc = 0 ]
   ip netns exec $ns timeout 60 mono $app/BHotel.exe --stop
 }
 

@@ -102,10 +102,11 @@ internal static class Setup
     psi.WorkingDirectory = dir;
     using (var p = Process.Start(psi))
     {
-      string all = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+      // Both pipes are read at once, so a full error pipe cannot stall the child and the limit holds.
+      var stdout = p.StandardOutput.ReadToEndAsync(); var stderr = p.StandardError.ReadToEndAsync();
       // On timeout this returns -1, and every caller treats any nonzero code as a failure.
-      if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch {} output = all; return -1; }
-      output = all.Trim();
+      if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch {} return -1; }
+      output = (stdout.Result + stderr.Result).Trim();
       return p.ExitCode;
     }
   }

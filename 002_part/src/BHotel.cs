@@ -86,7 +86,7 @@ internal static class BHotel {
       var check = new ProcessStartInfo("netsh", "advfirewall firewall show rule name=\"BHotel\"");
       check.UseShellExecute = false; check.CreateNoWindow = true; check.RedirectStandardOutput = true;
       using (var p = Process.Start(check)) {
-        p.StandardOutput.ReadToEnd();
+        p.StandardOutput.ReadToEndAsync();
         p.WaitForExit(10000);
         // netsh exits with 0 only when a rule with this name exists.
         if (p.ExitCode == 0) return; // правило уже есть
