@@ -4,7 +4,7 @@ NODE = build/node/node_modules/node/bin/node
 
 all: build/Setup.exe
 
-build/BHotel.exe: 002_part/src/BHotel.cs
+build/BHotel.exe: src/BHotel.cs
 	mkdir -p build
 	$(MCS) -out:$@ $<
 
@@ -21,7 +21,7 @@ build/BHotel.zip: build/BHotel.exe stubs/server/index.js $(NODE)
 	cp $(NODE) build/pkg/runtime/node.exe
 	cd build/pkg && zip -qr ../BHotel.zip .
 
-build/Setup.exe: 001_part/src/Setup.cs build/BHotel.zip
+build/Setup.exe: src/Setup.cs build/BHotel.zip
 	$(MCS) -r:System.IO.Compression -r:System.IO.Compression.FileSystem -r:Microsoft.CSharp \
 	  -resource:build/BHotel.zip,BHotel.zip -out:$@ $<
 
