@@ -110,7 +110,7 @@ internal static class BHotel {
   [STAThread]
   static int Main(string[] argv) {
     // Trailing backslash removed so the path joins cleanly into the command and working directory.
-    string dir = (AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
+    string dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
     bool network = Array.IndexOf(argv, "--network") >= 0;   // открыть для телефонов и других ПК
     bool stop = Array.IndexOf(argv, "--stop") >= 0;          // остановить фоновый сервер
 
