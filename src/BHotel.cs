@@ -159,11 +159,11 @@ internal static class BHotel {
                       "BHotel", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
-    string b = FindBrowser();
+    string browser = FindBrowser();
     try {
       // --app opens a window without browser toolbars. Without Edge or Chrome, or if that fails to
       // start, the default browser opens the URL.
-      if (b != null) Run(b, "--app=" + Url + " --window-size=1440,900", false, dir);
+      if (browser != null) Run(browser, "--app=" + Url + " --window-size=1440,900", false, dir);
       else Process.Start(Url);
     } catch { Process.Start(Url); }
     return 0;

@@ -183,8 +183,8 @@ internal static class Setup
       // check meant for "BHotel".
       string prefix = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
       int files = 0;
-      using (var md = Assembly.GetExecutingAssembly().GetManifestResourceStream("BHotel.zip"))
-      using (var zip = new ZipArchive(md, ZipArchiveMode.Read))
+      using (var zipStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("BHotel.zip"))
+      using (var zip = new ZipArchive(zipStream, ZipArchiveMode.Read))
       {
         foreach (var e in zip.Entries)
         {
